@@ -7,6 +7,6 @@ namespace MiriMex.Authenticator.TokenValidation.Interfaces
         /// <summary>
         /// Looks a user up on behalf of currentUser, which is passed along with the id.
         /// </summary>
-        Task<UserDTO> GetById(int id, UserDTO currentUser);
+        Task<UserDTO> GetById(int id, UserDTO currentUser = null);
     }
 }
