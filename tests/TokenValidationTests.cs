@@ -78,7 +78,7 @@ namespace MiriMex.Authenticator.TokenValidation.Tests
         }
 
         [Fact]
-        public async Task ReferenceToken_AdmitsOnlyAValidUnexpiredStoredEntry()
+        public async Task ReferenceToken_AdmitsOnlyAValidUnexpiredStoredAccessToken()
         {
             var user = await AddAsync(new AuthUser());
 
@@ -88,7 +88,8 @@ namespace MiriMex.Authenticator.TokenValidation.Tests
 
             var revoked = await ReferenceTokenAsync(user.Id, Statuses.Revoked, DateTimeOffset.UtcNow.AddHours(1));
             var expired = await ReferenceTokenAsync(user.Id, Statuses.Valid, DateTimeOffset.UtcNow.AddMinutes(-1));
-            foreach (var token in new[] { revoked, expired, Guid.NewGuid().ToString("N") })
+            var refresh = await ReferenceTokenAsync(user.Id, Statuses.Valid, DateTimeOffset.UtcNow.AddHours(1), TokenTypeHints.RefreshToken);
+            foreach (var token in new[] { revoked, expired, refresh, Guid.NewGuid().ToString("N") })
             {
                 Assert.Equal(HttpStatusCode.Unauthorized, (await PostMeAsync(token)).StatusCode);
             }
@@ -137,7 +138,7 @@ namespace MiriMex.Authenticator.TokenValidation.Tests
         /// <summary>
         /// A reference token whose payload this app cannot read, as when another server issued it.
         /// </summary>
-        private async Task<string> ReferenceTokenAsync(int userId, string status, DateTimeOffset expiration)
+        private async Task<string> ReferenceTokenAsync(int userId, string status, DateTimeOffset expiration, string type = TokenTypeHints.AccessToken)
         {
             using var scope = _factory.Services.CreateScope();
             var referenceId = Guid.NewGuid().ToString("N");
@@ -145,7 +146,7 @@ namespace MiriMex.Authenticator.TokenValidation.Tests
             {
                 ReferenceId = referenceId,
                 Subject = userId.ToString(),
-                Type = TokenTypeHints.AccessToken,
+                Type = type,
                 Status = status,
                 ExpirationDate = expiration,
                 Payload = "issued-by-another-server"

@@ -59,7 +59,7 @@ namespace MiriMex.Authenticator.TokenValidation.Configurations.CustomAttributes
                 var found = await FindTokenAsync(context, user, jwt);
                 if (!found)
                 {
-                    context.Result = new JsonResult(new { message = "JWT not found in cache" }) { StatusCode = 401 };
+                    context.Result ??= new JsonResult(new { message = "JWT not found in cache" }) { StatusCode = 401 };
                     return;
                 }
             }
@@ -71,8 +71,7 @@ namespace MiriMex.Authenticator.TokenValidation.Configurations.CustomAttributes
         }
 
         /// <summary>
-        /// Sets context.Result itself on failure; the caller then overwrites it with its own 401
-        /// message.
+        /// Sets context.Result itself on failure; the caller keeps that 401 message.
         /// </summary>
         private async Task<bool> FindTokenAsync(AuthorizationFilterContext context, UserDTO user, string jwt)
         {

@@ -215,6 +215,15 @@ namespace MiriMex.Authenticator.TokenValidation.Configurations.Middleware
                                 return;
                             }
 
+                            // Only an access token authenticates; a stored refresh token or
+                            // authorization code is rejected.
+                            if (!await tokenManager.HasTypeAsync(tokenEntry, OpenIddictConstants.TokenTypeIdentifiers.AccessToken, cancellationToken))
+                            {
+                                context.Response.StatusCode = 401;
+                                await context.Response.CompleteAsync();
+                                return;
+                            }
+
                             var authorizationId = await tokenManager.GetAuthorizationIdAsync(tokenEntry, cancellationToken);
                             object authorizationEntry = null;
                             if (!string.IsNullOrEmpty(authorizationId))
