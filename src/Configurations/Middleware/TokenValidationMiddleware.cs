@@ -105,8 +105,7 @@ namespace MiriMex.Authenticator.TokenValidation.Configurations.Middleware
 
                     //Captura o id do usuario no token gerado
                     var strId = jwtToken.Claims.FirstOrDefault(x => x.Type == "id")?.Value;
-                    int.TryParse(strId, out var userId);
-                    if (int.TryParse(strId, out userId))
+                    if (int.TryParse(strId, out var userId))
                     {
                         //Valida o usuario
                         var user = await userService.GetById(userId);
@@ -266,7 +265,7 @@ namespace MiriMex.Authenticator.TokenValidation.Configurations.Middleware
                                                     claimType = ClaimTypes.Name;
 
                                                 if (!string.IsNullOrEmpty(claimType) && value != null)
-                                                    claimsIdentity.AddClaim(new Claim(claimType, value.ToString()));
+                                                    claimsIdentity.AddClaim(new Claim(claimType, value));
                                             }
                                             catch
                                             {
