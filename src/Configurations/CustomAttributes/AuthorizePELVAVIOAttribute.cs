@@ -63,7 +63,7 @@ namespace MiriMex.Authenticator.TokenValidation.Configurations.CustomAttributes
                     return;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure during lookup denies access rather than letting the request through.
                 context.Result = new StatusCodeResult(401);
@@ -75,10 +75,10 @@ namespace MiriMex.Authenticator.TokenValidation.Configurations.CustomAttributes
         /// </summary>
         private async Task<bool> FindTokenAsync(AuthorizationFilterContext context, UserDTO user, string jwt)
         {
-            var _jwtService = context.HttpContext.RequestServices.GetRequiredService<IJwtService>();
+            var jwtService = context.HttpContext.RequestServices.GetRequiredService<IJwtService>();
 
             // try to find token in the DB
-            AuthStoredJwt storedJwt = await _jwtService.GetTokenFromDbAsync(jwt);
+            AuthStoredJwt storedJwt = await jwtService.GetTokenFromDbAsync(jwt);
             if (storedJwt == null)
             {
                 context.Result = new JsonResult(new { message = "JWT not found in cache" }) { StatusCode = 401 };
@@ -86,11 +86,11 @@ namespace MiriMex.Authenticator.TokenValidation.Configurations.CustomAttributes
             }
 
             // remove token from db if it is expired 
-            if (!_jwtService.IsStoredJwtValid(storedJwt))
+            if (!jwtService.IsStoredJwtValid(storedJwt))
             {
                 // Expired tokens are deleted on first use, so the next request with the same token
                 // gets "not found" instead of "expired".
-                await _jwtService.RemoveTokenFromDbAsync(jwt);
+                await jwtService.RemoveTokenFromDbAsync(jwt);
                 context.Result = new JsonResult(new { message = "JWT token is expired" }) { StatusCode = 401 };
                 return false;
             }

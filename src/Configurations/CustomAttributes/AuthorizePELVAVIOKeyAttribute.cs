@@ -42,10 +42,10 @@ namespace MiriMex.Authenticator.TokenValidation.Configurations.CustomAttributes
                 return false;
             }
 
-            var _context = context.HttpContext.RequestServices.GetRequiredService<IAuthApplicationDbContext>();
+            var dbContext = context.HttpContext.RequestServices.GetRequiredService<IAuthApplicationDbContext>();
             // The match is case-sensitive in memory; the database collation decides it when
             // translated to SQL.
-            var unit = await _context.AuthUnits.FirstOrDefaultAsync(c => c.Uniqueidentifier != null && c.Uniqueidentifier.Equals(key));
+            var unit = await dbContext.AuthUnits.FirstOrDefaultAsync(c => c.Uniqueidentifier != null && c.Uniqueidentifier.Equals(key));
             return unit != null;
         }
 
